@@ -1,0 +1,11 @@
+namespace rtc6conf
+{
+    public enum RemoteInterfaceStatus
+    {
+        Disabled,
+        Standalone,
+        Interim,
+        Any,
+        Unknown
+    }
+}
