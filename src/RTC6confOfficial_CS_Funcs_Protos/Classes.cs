@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -18,6 +20,10 @@ namespace rtc6conf {
 		public UInt32 DspVersion_;
 		public UInt32 Options_;
 		
+		public UInt32 SerialNumber {
+			get { return this.SerialNumber_; }
+			set { this.SerialNumber_ = value; }
+		}
 
 		public RTC6Settings() {
 			this.SerialNumber_ = 0;
@@ -47,6 +53,18 @@ namespace rtc6conf {
 		public RTC6eSettings() : base() {
 			// Default constructor, the fields are filled with default values from the parent
 		}
+	}
+
+	/// <summary>
+	/// Information read from a generic RTC6 card.
+	/// </summary>
+	public class RTC6CardInfo : RTC6Settings {
+	}
+
+	/// <summary>
+	/// Information read from an RTC6e card.
+	/// </summary>
+	public class RTC6eCardInfo : RTC6eSettings {
 	}
 
 	/// <summary>
@@ -351,5 +369,80 @@ namespace rtc6conf {
 			this.ForceDhcp_ = ForceDhcp;
 		}
 
+	}
+
+	/// <summary>
+	/// Information read from an RTC6 Ethernet card, as found by a search or after selecting it.
+	/// </summary>
+	public class RTC6ethCardInfo : RTC6ethSettings {
+		public UInt32 Ip_;                        // current ip address of the card
+		public Boolean IsAcquired_;               // the card is acquired by a PC
+		public UInt32 MasterIp_;                  // ip address of the PC that acquired the card
+		public RemoteInterfaceStatus RemoteIfStatus_;
+
+		public String GetEthVersion() {
+			return String.Format("{0}.{1}.{2}.{3}", this.EthVersion_ >> 24, (this.EthVersion_ >> 16) & 0xff, (this.EthVersion_ >> 8) & 0xff, this.EthVersion_ & 0xff);
+		}
+	}
+
+	/// <summary>
+	/// Conversions for addresses and card information. An IPv4 address is held with its first octet in the lowest byte.
+	/// </summary>
+	internal static class HelperFunctions {
+		static readonly String[] OptionNamesShort = { "PotF", "2nd SH", "3D" };
+		static readonly String[] OptionNamesLong = { "Processing-on-the-fly", "Second scan head control", "3D" };
+
+		public static String ip2str(UInt32 ip) {
+			return new IPAddress(ip).ToString();
+		}
+
+		public static UInt32 str2ip(String text) {
+			return BitConverter.ToUInt32(IPAddress.Parse(text).GetAddressBytes(), 0);
+		}
+
+		public static UInt32 swap_endianess(UInt32 value) {
+			return (value >> 24) | ((value >> 8) & 0xff00) | ((value << 8) & 0xff0000) | (value << 24);
+		}
+
+		public static Int32 Netmask2CIDR(UInt32 netmask) {
+			Int32 cidr = 0;
+			for(; netmask != 0; netmask >>= 1) {
+				cidr += (Int32)(netmask & 1);
+			}
+			return cidr;
+		}
+
+		public static List<Tuple<UInt32, UInt32>> GetIpAddressesFromNicSettings() {
+			List<Tuple<UInt32, UInt32>> list = new List<Tuple<UInt32, UInt32>>();
+			foreach(NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces()) {
+				foreach(UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses) {
+					if(address.Address.AddressFamily == AddressFamily.InterNetwork) {
+						list.Add(Tuple.Create(str2ip(address.Address.ToString()), str2ip(address.IPv4Mask.ToString())));
+					}
+				}
+			}
+			return list;
+		}
+
+		public static String mac2str(UInt32 macHigh, UInt32 macLow) {
+			return String.Format("{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}", (macHigh >> 8) & 0xff, macHigh & 0xff,
+				macLow >> 24, (macLow >> 16) & 0xff, (macLow >> 8) & 0xff, macLow & 0xff);
+		}
+
+		public static String options2strs(UInt32 options) {
+			return options == 0 ? "none" : String.Join(", ", OptionNames(options, OptionNamesShort));
+		}
+
+		public static String options2strl(UInt32 options) {
+			return String.Join("\r\n", OptionNames(options, OptionNamesLong));
+		}
+
+		static IEnumerable<String> OptionNames(UInt32 options, String[] names) {
+			for(Int32 bit = 0; bit < 32; bit++) {
+				if((options & (1U << bit)) != 0) {
+					yield return bit < names.Length ? names[bit] : String.Format("Option bit {0}", bit);
+				}
+			}
+		}
 	}
 }

@@ -1160,7 +1160,7 @@ namespace rtc6conf
         {
             int n = 0;
 
-            if (NetworkSettings_.SearchType_ == SearchType.IP)
+            if (NetworkSettings_.SearchType_ == NetworkSettings.SearchType.Broadcast)
             {
                 n = (int)RTC6Wrap.eth_search_cards(NetworkSettings_.SearchIp_, NetworkSettings_.SearchNm_);
             }

@@ -7,6 +7,18 @@ using System.Windows.Controls;
 
 namespace rtc6conf
 {
+    public class RtcTreeView : TreeView
+    {
+    }
+
+    /// <summary>
+    /// Tree node; id_ holds the card number of an RTC6e node, the ip address of an RTC6eth node, else 0.
+    /// </summary>
+    public class RtcTreeViewItem : TreeViewItem
+    {
+        public uint id_ = 0;
+    }
+
     public class RtcTree : RtcTreeView{
         RtcTreeViewItem treeviewItemRtc6e;
         RtcTreeViewItem treeviewItemRtc6eth;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace rtc6conf
+{
+    public partial class App : Application
+    {
+    }
+}
