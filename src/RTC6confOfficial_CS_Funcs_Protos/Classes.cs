@@ -397,7 +397,11 @@ namespace rtc6conf {
 		}
 
 		public static UInt32 str2ip(String text) {
-			return BitConverter.ToUInt32(IPAddress.Parse(text).GetAddressBytes(), 0);
+			return ToUInt32(IPAddress.Parse(text));
+		}
+
+		static UInt32 ToUInt32(IPAddress address) {
+			return BitConverter.ToUInt32(address.GetAddressBytes(), 0);
 		}
 
 		public static UInt32 swap_endianess(UInt32 value) {
@@ -417,7 +421,7 @@ namespace rtc6conf {
 			foreach(NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces()) {
 				foreach(UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses) {
 					if(address.Address.AddressFamily == AddressFamily.InterNetwork) {
-						list.Add(Tuple.Create(str2ip(address.Address.ToString()), str2ip(address.IPv4Mask.ToString())));
+						list.Add(Tuple.Create(ToUInt32(address.Address), ToUInt32(address.IPv4Mask)));
 					}
 				}
 			}
