@@ -272,6 +272,8 @@ namespace rtc6conf {
 				ttOptions.Content = optionsString;
 				if(rtc6eCardInfo.Options_ != 0) {
 					lblOptions.ToolTip = ttOptions;
+				} else {
+					lblOptions.ToolTip = null;
 				}
 				lblOptions.IsEnabled = true;
 

@@ -635,6 +635,10 @@ namespace rtc6conf
                 {
                     lblOptions.ToolTip = ttOptions;
                 }
+                else
+                {
+                    lblOptions.ToolTip = null;
+                }
                 lblOptions.IsEnabled = true;
                 lblBiosVer.Content = string.Format("{0:X}", (rtc6ethCardInfo.BiosVersion_));
                 lblBiosVer.IsEnabled = true;

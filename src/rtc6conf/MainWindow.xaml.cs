@@ -254,11 +254,6 @@ namespace rtc6conf
         private void Rtc6ethFsm_ShutDownRequested(object sender, bool e)
         {
 
-            this.Dispatcher.Invoke(() =>
-            {
-                Application.Current.Shutdown();
-            });
-
             if (e)
             {
                 var psi = new ProcessStartInfo("shutdown", "/s /t 10 /d p:1:1");
@@ -266,6 +261,11 @@ namespace rtc6conf
                 psi.UseShellExecute = false;
                 Process.Start(psi);
             }
+
+            this.Dispatcher.Invoke(() =>
+            {
+                Application.Current.Shutdown();
+            });
         }
 
         private delegate void UpdateUIDelegate(TextBox thTextBox, string txt);

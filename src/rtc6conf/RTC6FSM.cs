@@ -298,10 +298,12 @@ namespace rtc6conf
                             RTC6Wrap.free_rtc6_dll();
                             ApplicationShutDownRequested?.Invoke(this, false);
                         }
-
-                        uint count_cards = 0; 
-                        count_cards = RTC6Wrap.rtc6_count_cards();
-                        PCIeCardsFound?.Invoke(this, count_cards);
+                        else
+                        {
+                            uint count_cards = 0; 
+                            count_cards = RTC6Wrap.rtc6_count_cards();
+                            PCIeCardsFound?.Invoke(this, count_cards);
+                        }
                     }
 
                     state_ = State.Idle;
@@ -653,11 +655,12 @@ namespace rtc6conf
 
                         if (fileOnly.Contains("RTC6Upgrade_SN_"))
                         {
-                            string[] fileTemp = fileOnly.Split('_');
+                            string[] fileTemp = fileOnly.Split('_', '.');
+                            uint fileSerialNumber;
 
-                            if(fileTemp.Length >= 2)
+                            if(fileTemp.Length > 2)
                             {
-                                if(Convert.ToUInt32(fileTemp[2]) == SerialNumber)
+                                if(uint.TryParse(fileTemp[2], out fileSerialNumber) && fileSerialNumber == SerialNumber)
                                 {
                                     isValidUpgradeFile = true;
                                 }
@@ -669,6 +672,7 @@ namespace rtc6conf
                             MessageBox.Show("File name does not match the default name or does not contain the appropriate serial number.\r\n" +
                                             "Aborting options upgrade. Please contact SOLSALIX to obtain a valid file.", "Invalid File Selected",
                                             MessageBoxButton.OK, MessageBoxImage.Error);
+                            state_ = State.Idle;
                             return;
                         }
 

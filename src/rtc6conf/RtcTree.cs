@@ -118,6 +118,8 @@ namespace rtc6conf
             {
                 RtcTreeViewItem child = (RtcTreeViewItem)treeviewItemRtc6eth.Items.GetItemAt(i); 
                 child.Header = "RTC6eth #" + i.ToString();
+                if (child.id_ != ip_list[i-1])
+                    child.IsSelected = false; // unselect while the node still holds the address it was selected with
                 child.id_ = ip_list[i-1];
             }
 
@@ -125,7 +127,8 @@ namespace rtc6conf
             {
                 if (card.id_ == SelectedId && SelectedId != 0)
                 {
-                    Rtc6ethSelectedEvent?.Invoke(this, SelectedId);
+                    if (card.IsSelected)
+                        Rtc6ethSelectedEvent?.Invoke(this, SelectedId);
                     card.IsSelected = true;
                     
                 }

@@ -189,7 +189,7 @@ namespace rtc6conf
             Grid.SetColumn(combxSearchType, 1);
 
             // txtBox search Parameter 0
-            txtbxSearchIp0 = new IpTextBox(NetworkSettings_.SearchIp_);
+            txtbxSearchIp0 = new IpTextBox(NetworkSettings_.SearchIp_, true);
             txtbxSearchIp0.AddHandler(TextBoxBase.TextChangedEvent, new RoutedEventHandler(NetworkSettingsChanged));
             txtbxSearchIp0.VerticalAlignment = VerticalAlignment.Center;
             SearchSettings_Grid.Children.Add(txtbxSearchIp0);
@@ -219,7 +219,7 @@ namespace rtc6conf
             btnGetNicIpSettings.ToolTip = ttGetNicIpSettings;
 
             // txtBox search Parameter 1
-            txtbxSearchIp1 = new IpTextBox(NetworkSettings_.SearchNm_);
+            txtbxSearchIp1 = new IpTextBox(NetworkSettings_.SearchNm_, true);
             txtbxSearchIp1.AddHandler(TextBoxBase.TextChangedEvent, new RoutedEventHandler(NetworkSettingsChanged));
             txtbxSearchIp1.VerticalAlignment = VerticalAlignment.Center;
             SearchSettings_Grid.Children.Add(txtbxSearchIp1);
@@ -366,15 +366,14 @@ namespace rtc6conf
 
         private void BtnGetNicIpSettings_Click(object sender, RoutedEventArgs e)
         {
-            btnGetNicIpSettings.Visibility = Visibility.Hidden;
             combxNicIpSettings.Items.Clear();
+            btnGetNicIpSettings.Visibility = Visibility.Hidden;
             foreach (Tuple<uint, uint> ipnm in HelperFunctions.GetIpAddressesFromNicSettings())
             {
                 combxNicIpSettings.Items.Add(HelperFunctions.ip2str(ipnm.Item1) + "/" + HelperFunctions.Netmask2CIDR(ipnm.Item2).ToString());
             }
             combxNicIpSettings.IsDropDownOpen = true;
             combxNicIpSettings.Visibility = Visibility.Visible;
-            combxNicIpSettings.SelectedIndex = 0;
         }
 
         public void Hide()
@@ -416,18 +415,18 @@ namespace rtc6conf
         {
             if (NetworkSettings_.SearchType_ == NetworkSettings.SearchType.Broadcast)
             {
-                NetworkSettings_.SearchIp_ = HelperFunctions.str2ip(txtbxSearchIp0.Text);
-                NetworkSettings_.SearchNm_ = HelperFunctions.str2ip(txtbxSearchIp1.Text);
+                NetworkSettings_.SearchIp_ = txtbxSearchIp0.ip_;
+                NetworkSettings_.SearchNm_ = txtbxSearchIp1.ip_;
             }
             else
             {
-                NetworkSettings_.SearchIpStart_ = HelperFunctions.str2ip(txtbxSearchIp0.Text);
-                NetworkSettings_.SearchIpEnd_ = HelperFunctions.str2ip(txtbxSearchIp1.Text);
+                NetworkSettings_.SearchIpStart_ = txtbxSearchIp0.ip_;
+                NetworkSettings_.SearchIpEnd_ = txtbxSearchIp1.ip_;
             }
             NetworkSettings_.UdpSearchPort_ = Convert.ToUInt32(txtbxUdpSearchPort.Text);
             NetworkSettings_.UdpExclPort_ = Convert.ToUInt32(txtbxUdpExclPort.Text);
             NetworkSettings_.TcpPort_ = Convert.ToUInt32(txtbxTcpPort.Text);
-            NetworkSettings_.SearchInterval_ = Convert.ToUInt32(txtbxSearchInterval.Text);
+            NetworkSettings_.SearchInterval_ = txtbxSearchInterval.value_;
 
             NetworkSettingsChangedEvent?.Invoke(this, NetworkSettings_);
         }
@@ -461,14 +460,14 @@ namespace rtc6conf
             {
                 case (NetworkSettings.SearchType.Broadcast):
                     {
-                        NetworkSettings_.SearchIpStart_ = HelperFunctions.str2ip(txtbxSearchIp0.Text);
-                        NetworkSettings_.SearchIpEnd_ = HelperFunctions.str2ip(txtbxSearchIp1.Text);
+                        NetworkSettings_.SearchIpStart_ = txtbxSearchIp0.ip_;
+                        NetworkSettings_.SearchIpEnd_ = txtbxSearchIp1.ip_;
                         break;
                     }
                 case (NetworkSettings.SearchType.IPScan):
                     {
-                        NetworkSettings_.SearchIp_ = HelperFunctions.str2ip(txtbxSearchIp0.Text);
-                        NetworkSettings_.SearchNm_ = HelperFunctions.str2ip(txtbxSearchIp1.Text);
+                        NetworkSettings_.SearchIp_ = txtbxSearchIp0.ip_;
+                        NetworkSettings_.SearchNm_ = txtbxSearchIp1.ip_;
                         break;
                     }
             }
