@@ -7,10 +7,6 @@ using System.Windows.Controls;
 
 namespace rtc6conf
 {
-    public class RtcTreeView : TreeView
-    {
-    }
-
     /// <summary>
     /// Tree node; id_ holds the card number of an RTC6e node, the ip address of an RTC6eth node, else 0.
     /// </summary>
@@ -19,7 +15,7 @@ namespace rtc6conf
         public uint id_ = 0;
     }
 
-    public class RtcTree : RtcTreeView{
+    public class RtcTree : TreeView{
         RtcTreeViewItem treeviewItemRtc6e;
         RtcTreeViewItem treeviewItemRtc6eth;
         RtcTreeViewItem treeviewItemRtc6ethNetworkSettings;
