@@ -109,7 +109,7 @@ namespace rtc6conf
             {
 
             }
-            if (interval < 100 || interval > 10000)
+            if (interval < NetworkSettings.SearchIntervalMin || interval > NetworkSettings.SearchIntervalMax)
             {
                 interval = 1000;
             }

@@ -238,7 +238,7 @@ namespace rtc6conf
             Grid.SetColumn(txtbxUdpSearchPort, 1);
             txtbxUdpSearchPort.IsEnabled = false;
 
-            txtbxSearchInterval = new CheckedTextBox(NetworkSettings_.SearchInterval_, 100, 10000);
+            txtbxSearchInterval = new CheckedTextBox(NetworkSettings_.SearchInterval_, NetworkSettings.SearchIntervalMin, NetworkSettings.SearchIntervalMax);
             txtbxSearchInterval.AddHandler(TextBoxBase.TextChangedEvent, new RoutedEventHandler(NetworkSettingsChanged));
             txtbxSearchInterval.VerticalAlignment = VerticalAlignment.Center;
             SearchSettings_Grid.Children.Add(txtbxSearchInterval);
