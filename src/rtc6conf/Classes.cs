@@ -264,8 +264,7 @@ namespace rtc6conf {
 				lblSerialNumber.Content = String.Format("{0}", rtc6eCardInfo.SerialNumber);
 				lblSerialNumber.IsEnabled = true;
 
-				String s2 = HelperFunctions.options2strs(rtc6eCardInfo.Options_);
-				lblOptions.Content = String.Format("{0}", s2);
+				lblOptions.Content = String.Format("{0}", HelperFunctions.options2strs(rtc6eCardInfo.Options_));
 
 				String optionsString = HelperFunctions.options2strl(rtc6eCardInfo.Options_);
 
@@ -280,7 +279,7 @@ namespace rtc6conf {
 				lblBiosVer.Content = String.Format("{0:X}", rtc6eCardInfo.BiosVersion_); // shown in hex
 				lblBiosVer.IsEnabled = true;
 
-				uint dsp1000 = rtc6eCardInfo.DspVersion_ - (UInt32)(Math.Floor((double)rtc6eCardInfo.DspVersion_ / (double)1000) * (double)1000);
+				uint dsp1000 = rtc6eCardInfo.DspVersion_ - (UInt32)(Math.Floor(rtc6eCardInfo.DspVersion_ / 1000.0) * 1000);
 				lblDspVer.Content = String.Format("{0}", dsp1000);
 				lblDspVer.IsEnabled = true;
 
@@ -289,7 +288,7 @@ namespace rtc6conf {
 					substr = String.Format(" (SV {0})", rtc6eCardInfo.FpgaSubVersion_);
 				else
 					substr = "";
-				uint fpgaRest = (((uint)(dsp1000 / 100)) * 100); // hundreds part of the DSP version
+				uint fpgaRest = (dsp1000 / 100) * 100; // hundreds part of the DSP version
 				lblFpgaVer.Content = String.Format("{0}{1}", fpgaRest + rtc6eCardInfo.FpgaVersion_, substr);
 				lblFpgaVer.IsEnabled = true;
 

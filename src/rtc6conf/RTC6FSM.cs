@@ -300,9 +300,7 @@ namespace rtc6conf
                         }
                         else
                         {
-                            uint count_cards = 0; 
-                            count_cards = RTC6Wrap.rtc6_count_cards();
-                            PCIeCardsFound?.Invoke(this, count_cards);
+                            PCIeCardsFound?.Invoke(this, RTC6Wrap.rtc6_count_cards());
                         }
                     }
 
@@ -334,8 +332,7 @@ namespace rtc6conf
 
                     ShowProgressRequested?.Invoke(this, new ProgressInfo(10, "Selecting card...", false, false, false));
                     bool success = true;
-                    int select_ret = 0;
-                    select_ret = (int)RTC6Wrap.select_rtc(ActiveCardNo_);
+                    int select_ret = (int)RTC6Wrap.select_rtc(ActiveCardNo_);
                     bool hasError = false;
                     if (select_ret != ActiveCardNo_)
                     {
@@ -512,8 +509,7 @@ namespace rtc6conf
 
                             // select and load firmware
                             bool success = true;
-                            int select_ret = 0;
-                            select_ret = RTC6Wrap.eth_assign_card_ip(ActiveCardIp_, 0);
+                            int select_ret = RTC6Wrap.eth_assign_card_ip(ActiveCardIp_, 0);
                             if (select_ret <= 0)
                             {
                                 MessageBox.Show(string.Format("Error in eth_assign_card_ip({0}, 0)", ActiveCardIp_), "Error",
@@ -700,7 +696,7 @@ namespace rtc6conf
 
                         if (ret != 0)
                         {
-                            messageString = string.Format("Options upgrade failed. Error code = {0}: ", (ulong)ret);
+                            messageString = string.Format("Options upgrade failed. Error code = {0}: ", ret);
                             switch (ret)
                             {
                                 case 1: messageString += "Card busy"; break;
@@ -794,8 +790,7 @@ namespace rtc6conf
                             string fileName = openFileDialog.FileName;
                             bool isValidbiosFlashFile = false;
                             bool isCorrectVersion = false;
-                            uint minVersionRequired = 0;
-                            minVersionRequired = (uint)(IsEth_ ? 0x21 : 0x20); // BIOS version for ETH/CIF
+                            uint minVersionRequired = IsEth_ ? 0x21u : 0x20u; // BIOS version for ETH/CIF
 
                             string fileOnly = System.IO.Path.GetFileName(fileName);
 
