@@ -288,8 +288,8 @@ namespace rtc6conf {
 					substr = String.Format(" (SV {0})", rtc6eCardInfo.FpgaSubVersion_);
 				else
 					substr = "";
-				uint fpgaRest = (dsp1000 / 100) * 100; // hundreds part of the DSP version
-				lblFpgaVer.Content = String.Format("{0}{1}", fpgaRest + rtc6eCardInfo.FpgaVersion_, substr);
+				uint dspHundreds = (dsp1000 / 100) * 100; // hundreds part of the DSP version
+				lblFpgaVer.Content = String.Format("{0}{1}", dspHundreds + rtc6eCardInfo.FpgaVersion_, substr);
 				lblFpgaVer.IsEnabled = true;
 
 				btnUpgradeOptions.IsEnabled = true;

@@ -89,7 +89,7 @@ namespace rtc6conf
             uint ip_end = 0;
             uint interval = 0;
 
-            bool enaa = false;
+            bool searchEna = false;
             NetworkSettings.SearchType type = NetworkSettings.SearchType.Broadcast;
 
             try
@@ -97,7 +97,7 @@ namespace rtc6conf
                 var currentDir = Directory.GetCurrentDirectory();
                 var iniPath = Path.Combine(currentDir, @"rtc6conf.ini");
                 IniFile ini = new IniFile(iniPath);
-                enaa = bool.Parse(ini.IniReadValue("network settings", "search_enabled"));
+                searchEna = bool.Parse(ini.IniReadValue("network settings", "search_enabled"));
                 Enum.TryParse(ini.IniReadValue("network settings", "search_type"), out type);
                 ip = HelperFunctions.str2ip(ini.IniReadValue("network settings", "search_ip"));
                 nm = HelperFunctions.str2ip(ini.IniReadValue("network settings", "search_nm"));
@@ -114,7 +114,7 @@ namespace rtc6conf
                 interval = 1000;
             }
 
-            NetworkSettings_ = new NetworkSettings(enaa, type, ip, nm, ip_start, ip_end, 63749, 63750, 63750, interval);
+            NetworkSettings_ = new NetworkSettings(searchEna, type, ip, nm, ip_start, ip_end, 63749, 63750, 63750, interval);
             RTC6Fsm_ = new RTC6FSM(NetworkSettings_);
             RTC6Fsm_.PCIeCardsFound += Rtc6ethFsm_PCIeCardsFound;
             RTC6Fsm_.EthCardsFound += Rtc6ethFsm_EthCardsFound;
@@ -183,7 +183,7 @@ namespace rtc6conf
             back.RunWorkerAsync();
 
             // Automatically search if this was saved in the INI-File
-            if (enaa)
+            if (searchEna)
             {
                 RTC6Fsm_.EnableSearch();
             }
