@@ -390,7 +390,6 @@ namespace rtc6conf
                         RTC6eCardInfo_.DspVersion_ = RTC6Wrap.get_hex_version();
 
                         RTC6eCardInfo_.FpgaVersion_ = RTC6Wrap.get_rtc_version() & 0xff;
-                        RTC6Wrap.get_rtc_version();
                         RTC6eCardInfo_.FpgaSubVersion_ = (RTC6Wrap.get_rtc_version() >> 24) & 0xff;
                         RTC6eCardInfo_.Options_ = (RTC6Wrap.get_rtc_version() >> 8) & 0xff;                   
                     }
@@ -448,11 +447,8 @@ namespace rtc6conf
                     {
                         // release the card with the given IP
                         uint card_no = 0;
-                        RTC6Wrap.eth_max_card();
                         for (uint card_no_ = RTC6Wrap.rtc6_count_cards() + 1; card_no_ <= RTC6Wrap.eth_max_card(); card_no_++)
                         {
-                            RTC6Wrap.eth_get_ip(card_no_);
-
                             if (ReleaseCardIp_ == RTC6Wrap.eth_get_ip(card_no_))
                             {
                                 card_no = card_no_;
@@ -498,7 +494,6 @@ namespace rtc6conf
 
                             while (RTC6Wrap.eth_max_card() != 0)
                             {
-                                RTC6Wrap.eth_max_card();
                                 RTC6Wrap.release_rtc(RTC6Wrap.eth_max_card());
                                 RTC6Wrap.eth_remove_card(RTC6Wrap.eth_max_card());
                             }
