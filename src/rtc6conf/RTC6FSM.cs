@@ -575,8 +575,8 @@ namespace rtc6conf
                                 RTC6ethCardInfo_.UdpExclPort_ = n_eth_get_card_info_out[12];
                                 RTC6ethCardInfo_.TcpPort_ = n_eth_get_card_info_out[13];
                                 RTC6ethCardInfo_.MAC_ = HelperFunctions.mac2str(n_eth_get_card_info_out[3], n_eth_get_card_info_out[4]);
-                                RTC6ethCardInfo_.ForceDhcp_ = n_eth_get_card_info_out[7] == 0 ? false : true;
-                                RTC6ethCardInfo_.IsAcquired_ = n_eth_get_card_info_out[5] == 0 ? false : true;
+                                RTC6ethCardInfo_.ForceDhcp_ = n_eth_get_card_info_out[7] != 0;
+                                RTC6ethCardInfo_.IsAcquired_ = n_eth_get_card_info_out[5] != 0;
                                 RTC6ethCardInfo_.MasterIp_ = n_eth_get_card_info_out[6];
 
                                 UpdateRtc6ethCardInfoRequested?.Invoke(this, RTC6ethCardInfo_);
@@ -1200,8 +1200,8 @@ namespace rtc6conf
                     rci.UdpExclPort_ = n_eth_get_card_info_search_out[12];
                     rci.TcpPort_ = n_eth_get_card_info_search_out[13];
                     rci.MAC_ = HelperFunctions.mac2str(n_eth_get_card_info_search_out[3], n_eth_get_card_info_search_out[4]);
-                    rci.ForceDhcp_ = n_eth_get_card_info_search_out[7] == 0 ? false : true;
-                    rci.IsAcquired_ = n_eth_get_card_info_search_out[5] == 0 ? false : true;
+                    rci.ForceDhcp_ = n_eth_get_card_info_search_out[7] != 0;
+                    rci.IsAcquired_ = n_eth_get_card_info_search_out[5] != 0;
                     rci.MasterIp_ = n_eth_get_card_info_search_out[6];
 
                     if (rci.EthVersion_ >= 0x010A0000) // remote interface supported
