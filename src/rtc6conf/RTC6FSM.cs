@@ -98,7 +98,7 @@ namespace rtc6conf
 
         public void SetSearchInterval(uint SearchInterval)
         {
-            searchTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)NetworkSettings_.SearchInterval_);
+            searchTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)SearchInterval);
         }
 
         public void UnselectPCIeCard(uint card_no)
