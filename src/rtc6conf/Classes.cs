@@ -279,7 +279,7 @@ namespace rtc6conf {
 				lblBiosVer.Content = String.Format("{0:X}", rtc6eCardInfo.BiosVersion_); // shown in hex
 				lblBiosVer.IsEnabled = true;
 
-				uint dsp1000 = rtc6eCardInfo.DspVersion_ - (UInt32)(Math.Floor(rtc6eCardInfo.DspVersion_ / 1000.0) * 1000);
+				uint dsp1000 = rtc6eCardInfo.DspVersion_ % 1000;
 				lblDspVer.Content = String.Format("{0}", dsp1000);
 				lblDspVer.IsEnabled = true;
 

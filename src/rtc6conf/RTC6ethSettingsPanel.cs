@@ -643,7 +643,7 @@ namespace rtc6conf
                 lblBiosVer.Content = string.Format("{0:X}", (rtc6ethCardInfo.BiosVersion_));
                 lblBiosVer.IsEnabled = true;
 
-                uint version = rtc6ethCardInfo.DspVersion_ - (uint)(Math.Floor(rtc6ethCardInfo.DspVersion_ / 1000.0) * 1000);
+                uint version = rtc6ethCardInfo.DspVersion_ % 1000;
                 lblDspVer.Content = string.Format("{0}", version);
                 lblDspVer.IsEnabled = true;
                 string str = (rtc6ethCardInfo.FpgaSubVersion_ != 0) ? string.Format(" (SV {0})", rtc6ethCardInfo.FpgaSubVersion_) : "";
