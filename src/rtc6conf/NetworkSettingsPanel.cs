@@ -251,16 +251,16 @@ namespace rtc6conf
             Grid_.RowDefinitions.Add(row1);
 
             // Exclusive IP settings
-            GroupBox grpbxExclCanMonSettings = new GroupBox();
-            grpbxExclCanMonSettings.BorderBrush = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF828790");
-            grpbxExclCanMonSettings.Header = "Exclusive Connection Settings";
-            grpbxExclCanMonSettings.Margin = new Thickness(5, 5, 5, 5);
-            Grid.SetRow(grpbxExclCanMonSettings, 1);
-            Grid.SetColumn(grpbxExclCanMonSettings, 0);
-            Grid_.Children.Add(grpbxExclCanMonSettings);
-            Grid ExclCanMonSettings_Grid = new Grid();
-            ExclCanMonSettings_Grid.ShowGridLines = showGridLines;
-            grpbxExclCanMonSettings.Content = ExclCanMonSettings_Grid;
+            GroupBox grpbxExclConnectionSettings = new GroupBox();
+            grpbxExclConnectionSettings.BorderBrush = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF828790");
+            grpbxExclConnectionSettings.Header = "Exclusive Connection Settings";
+            grpbxExclConnectionSettings.Margin = new Thickness(5, 5, 5, 5);
+            Grid.SetRow(grpbxExclConnectionSettings, 1);
+            Grid.SetColumn(grpbxExclConnectionSettings, 0);
+            Grid_.Children.Add(grpbxExclConnectionSettings);
+            Grid ExclConnectionSettings_Grid = new Grid();
+            ExclConnectionSettings_Grid.ShowGridLines = showGridLines;
+            grpbxExclConnectionSettings.Content = ExclConnectionSettings_Grid;
 
             /* Ethernet Settings
              * +--------------------------------+
@@ -281,7 +281,7 @@ namespace rtc6conf
             foreach (ColumnDefinition col in ToolSearchColumns)
             {
                 col.Width = new GridLength(130);
-                ExclCanMonSettings_Grid.ColumnDefinitions.Add(col);
+                ExclConnectionSettings_Grid.ColumnDefinitions.Add(col);
             }
 
             ToolSearchRows.Clear();
@@ -292,7 +292,7 @@ namespace rtc6conf
             foreach (RowDefinition row in ToolSearchRows)
             {
                 row.Height = new GridLength(30);
-                ExclCanMonSettings_Grid.RowDefinitions.Add(row);
+                ExclConnectionSettings_Grid.RowDefinitions.Add(row);
             }
             ToolSearchRows[0].Height = new GridLength(30);
 
@@ -301,7 +301,7 @@ namespace rtc6conf
             Label lblUdpExclPort = new Label();
             lblUdpExclPort.Content = "UDP Port:";
             lblUdpExclPort.VerticalAlignment = VerticalAlignment.Center;
-            ExclCanMonSettings_Grid.Children.Add(lblUdpExclPort);
+            ExclConnectionSettings_Grid.Children.Add(lblUdpExclPort);
             Grid.SetRow(lblUdpExclPort, 0);
             Grid.SetColumn(lblUdpExclPort, 0);
             lblUdpExclPort.IsEnabled = false;
@@ -310,7 +310,7 @@ namespace rtc6conf
             Label lblTcpPort = new Label();
             lblTcpPort.Content = "TCP Port:";
             lblTcpPort.VerticalAlignment = VerticalAlignment.Center;
-            ExclCanMonSettings_Grid.Children.Add(lblTcpPort);
+            ExclConnectionSettings_Grid.Children.Add(lblTcpPort);
             Grid.SetRow(lblTcpPort, 1);
             Grid.SetColumn(lblTcpPort, 0);
             lblTcpPort.IsEnabled = false;
@@ -320,7 +320,7 @@ namespace rtc6conf
             txtbxUdpExclPort = new CheckedTextBox(NetworkSettings_.UdpExclPort_, 0, 65535);
             txtbxUdpExclPort.AddHandler(TextBoxBase.TextChangedEvent, new RoutedEventHandler(NetworkSettingsChanged));
             txtbxUdpExclPort.VerticalAlignment = VerticalAlignment.Center;
-            ExclCanMonSettings_Grid.Children.Add(txtbxUdpExclPort);
+            ExclConnectionSettings_Grid.Children.Add(txtbxUdpExclPort);
             Grid.SetRow(txtbxUdpExclPort, 0);
             Grid.SetColumn(txtbxUdpExclPort, 1);
             txtbxUdpExclPort.IsEnabled = false;
@@ -329,7 +329,7 @@ namespace rtc6conf
             txtbxTcpPort = new CheckedTextBox(NetworkSettings_.TcpPort_, 0, 65535);
             txtbxTcpPort.AddHandler(TextBoxBase.TextChangedEvent, new RoutedEventHandler(NetworkSettingsChanged));
             txtbxTcpPort.VerticalAlignment = VerticalAlignment.Center;
-            ExclCanMonSettings_Grid.Children.Add(txtbxTcpPort);
+            ExclConnectionSettings_Grid.Children.Add(txtbxTcpPort);
             Grid.SetRow(txtbxTcpPort, 1);
             Grid.SetColumn(txtbxTcpPort, 1);
             txtbxTcpPort.IsEnabled = false;
