@@ -1167,10 +1167,10 @@ namespace rtc6conf
             List<uint> foundCardIps = new List<uint>();
 
             // backup the current card info, if remote interface is active
-            RTC6ethCardInfo RTC6ethCardInfoBackup_ = new RTC6ethCardInfo();
+            RTC6ethCardInfo acquiredCardInfoBackup = new RTC6ethCardInfo();
 
             if (RTC6ethCardInfoSearch.ContainsKey(AcquiredCardIp_))
-                RTC6ethCardInfoBackup_ = RTC6ethCardInfoSearch[AcquiredCardIp_];
+                acquiredCardInfoBackup = RTC6ethCardInfoSearch[AcquiredCardIp_];
 
             RTC6ethCardInfoSearch.Clear();
             for (uint card_num = 1; card_num <= n; card_num++)
@@ -1217,7 +1217,7 @@ namespace rtc6conf
                 }
                 else // acquired card, keep its backed up info
                 {
-                    RTC6ethCardInfoSearch.Add(ip, RTC6ethCardInfoBackup_);
+                    RTC6ethCardInfoSearch.Add(ip, acquiredCardInfoBackup);
                 }
             }
 
