@@ -91,23 +91,23 @@ namespace rtc6conf
             int nrows = 6;
             int ncols = 3;
 
-            List<ColumnDefinition> ToolSearchColumns = new List<ColumnDefinition>();
+            List<ColumnDefinition> columnDefs = new List<ColumnDefinition>();
             for (int colCtr = 0; colCtr < ncols; colCtr++)
             {
-                ToolSearchColumns.Add(new ColumnDefinition());
+                columnDefs.Add(new ColumnDefinition());
             }
-            foreach (ColumnDefinition col in ToolSearchColumns)
+            foreach (ColumnDefinition col in columnDefs)
             {
                 col.Width = new GridLength(130);
                 SearchSettings_Grid.ColumnDefinitions.Add(col);
             }
 
-            List<RowDefinition> ToolSearchRows = new List<RowDefinition>();
+            List<RowDefinition> rowDefs = new List<RowDefinition>();
             for (int rowCtr = 0; rowCtr < nrows; rowCtr++)
             {
-                ToolSearchRows.Add(new RowDefinition());
+                rowDefs.Add(new RowDefinition());
             }
-            foreach (RowDefinition row in ToolSearchRows)
+            foreach (RowDefinition row in rowDefs)
             {
                 row.Height = new GridLength(30);
                 SearchSettings_Grid.RowDefinitions.Add(row);
@@ -273,28 +273,28 @@ namespace rtc6conf
             nrows = 5;
             ncols = 3;
 
-            ToolSearchColumns.Clear();
+            columnDefs.Clear();
             for (int colCtr = 0; colCtr < ncols; colCtr++)
             {
-                ToolSearchColumns.Add(new ColumnDefinition());
+                columnDefs.Add(new ColumnDefinition());
             }
-            foreach (ColumnDefinition col in ToolSearchColumns)
+            foreach (ColumnDefinition col in columnDefs)
             {
                 col.Width = new GridLength(130);
                 ExclConnectionSettings_Grid.ColumnDefinitions.Add(col);
             }
 
-            ToolSearchRows.Clear();
+            rowDefs.Clear();
             for (int rowCtr = 0; rowCtr < nrows; rowCtr++)
             {
-                ToolSearchRows.Add(new RowDefinition());
+                rowDefs.Add(new RowDefinition());
             }
-            foreach (RowDefinition row in ToolSearchRows)
+            foreach (RowDefinition row in rowDefs)
             {
                 row.Height = new GridLength(30);
                 ExclConnectionSettings_Grid.RowDefinitions.Add(row);
             }
-            ToolSearchRows[0].Height = new GridLength(30);
+            rowDefs[0].Height = new GridLength(30);
 
             // Column 0
             // UDP port
