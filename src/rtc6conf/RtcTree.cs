@@ -152,7 +152,7 @@ namespace rtc6conf
 
             treeviewItemRtc6eth = new RtcTreeViewItem();
             treeviewItemRtc6eth.Header = "RTC6 Ethernet";
-            treeviewItemRtc6e.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+            treeviewItemRtc6eth.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
             this.Items.Add(treeviewItemRtc6eth);
 
             treeviewItemRtc6ethNetworkSettings = new RtcTreeViewItem();
