@@ -116,9 +116,9 @@ namespace rtc6conf
 
             NetworkSettings_ = new NetworkSettings(searchEna, type, ip, nm, ip_start, ip_end, 63749, 63750, 63750, interval);
             RTC6Fsm_ = new RTC6FSM(NetworkSettings_);
-            RTC6Fsm_.PCIeCardsFound += Rtc6ethFsm_PCIeCardsFound;
-            RTC6Fsm_.EthCardsFound += Rtc6ethFsm_EthCardsFound;
-            RTC6Fsm_.ApplicationShutDownRequested += Rtc6ethFsm_ShutDownRequested;
+            RTC6Fsm_.PCIeCardsFound += Rtc6Fsm_PCIeCardsFound;
+            RTC6Fsm_.EthCardsFound += Rtc6Fsm_EthCardsFound;
+            RTC6Fsm_.ApplicationShutDownRequested += Rtc6Fsm_ShutDownRequested;
             RTC6Fsm_.DeactivateRtc6ethInputElementsRequested += Rtc6Fsm_DeactivateRtc6ethInputElementsRequested;
             RTC6Fsm_.ActivateRemoteIfInputElementsRequested += Rtc6Fsm_ActivateRemoteIfInputElementsRequested;
             RTC6Fsm_.UpdateRtc6eCardInfoRequested += Rtc6Fsm_UpdateRtc6eCardInfoRequested;
@@ -245,13 +245,13 @@ namespace rtc6conf
 
 
 
-        private void Rtc6ethFsm_DebugOutput(object sender, string e)
+        private void Rtc6Fsm_DebugOutput(object sender, string e)
         {
 
         }
 
 
-        private void Rtc6ethFsm_ShutDownRequested(object sender, bool e)
+        private void Rtc6Fsm_ShutDownRequested(object sender, bool e)
         {
 
             if (e)
@@ -343,7 +343,7 @@ namespace rtc6conf
             });
         }
 
-        private void Rtc6ethFsm_EthCardsFound(object sender, List<uint> e)
+        private void Rtc6Fsm_EthCardsFound(object sender, List<uint> e)
         {
             this.Dispatcher.Invoke(() =>
             {
@@ -351,7 +351,7 @@ namespace rtc6conf
             });
         }
 
-        private void Rtc6ethFsm_PCIeCardsFound(object sender, uint e)
+        private void Rtc6Fsm_PCIeCardsFound(object sender, uint e)
         {
             this.Dispatcher.Invoke(() =>
             {
