@@ -266,9 +266,7 @@ namespace rtc6conf {
 
 				lblOptions.Content = String.Format("{0}", HelperFunctions.options2strs(rtc6eCardInfo.Options_));
 
-				String optionsString = HelperFunctions.options2strl(rtc6eCardInfo.Options_);
-
-				ttOptions.Content = optionsString;
+				ttOptions.Content = HelperFunctions.options2strl(rtc6eCardInfo.Options_);
 				if(rtc6eCardInfo.Options_ != 0) {
 					lblOptions.ToolTip = ttOptions;
 				} else {

@@ -629,8 +629,7 @@ namespace rtc6conf
             if (rtc6ethCardInfo.DspVersion_ != 0)
             {
                 lblOptions.Content = string.Format("{0}", HelperFunctions.options2strs(rtc6ethCardInfo.Options_));
-                var tool_tip_text = HelperFunctions.options2strl(rtc6ethCardInfo.Options_);
-                ttOptions.Content = tool_tip_text;
+                ttOptions.Content = HelperFunctions.options2strl(rtc6ethCardInfo.Options_);
                 if (rtc6ethCardInfo.Options_ != 0)
                 {
                     lblOptions.ToolTip = ttOptions;
