@@ -202,7 +202,7 @@ namespace rtc6conf
             combxNicIpSettings.VerticalAlignment = VerticalAlignment.Center;
             SearchSettings_Grid.Children.Add(combxNicIpSettings);
             Grid.SetRow(combxNicIpSettings, 2);
-            Grid.SetColumn(combxNicIpSettings, 3);
+            Grid.SetColumn(combxNicIpSettings, 2);
             combxNicIpSettings.Visibility = Visibility.Hidden;
             combxNicIpSettings.SelectionChanged += CombxNicIpSettings_SelectionChanged;
 
@@ -212,7 +212,7 @@ namespace rtc6conf
             btnGetNicIpSettings.VerticalAlignment = VerticalAlignment.Center;
             SearchSettings_Grid.Children.Add(btnGetNicIpSettings);
             Grid.SetRow(btnGetNicIpSettings, 2);
-            Grid.SetColumn(btnGetNicIpSettings, 3);
+            Grid.SetColumn(btnGetNicIpSettings, 2);
             btnGetNicIpSettings.Click += new RoutedEventHandler(BtnGetNicIpSettings_Click);
             ttGetNicIpSettings = new ToolTip();
             ttGetNicIpSettings.Content = "Search Windows settings for all avaliable network interface controllers (NICs)\r\nand their corresponding IP addresses/netmasks. Selecting an item puts the\r\nvalues to the input forms on the left.";
