@@ -1253,7 +1253,7 @@ namespace rtc6conf
         /// <returns></returns>
         private byte[] CreateTelegram(uint[] payload)
         {
-            uint[] tgmHeader = new uint[] { (uint)(payload.Length * 4), REMOTE_TGM_VERSION, remoteSeqnum++, 0, REMOTE_TGM_FORMAT_RAW };
+            uint[] tgmHeader = new uint[] { (uint)(payload.Length * 4), REMOTE_TGM_VERSION, remoteSeqnum++, REMOTE_TGM_TYPE_COMMAND, REMOTE_TGM_FORMAT_RAW };
 
             byte[] data = new byte[tgmHeader.Length * 4 + payload.Length * 4];
 
