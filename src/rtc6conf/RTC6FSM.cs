@@ -891,11 +891,11 @@ namespace rtc6conf
                                     }
                                     else
                                     {
-                                        var result2 = MessageBox.Show("Flashing BIOS successful.\r\n" +
-                                                                      "It is STRONGLY RECOMMENDED to restart (power-off) the RTC now.\r\n\r\n"+
-                                                                      "Do you want to reboot the card now?",
-                                                                      "Flashing BIOS successful", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
-                                        if(result2 == MessageBoxResult.Yes)
+                                        var rebootChoice = MessageBox.Show("Flashing BIOS successful.\r\n" +
+                                                                           "It is STRONGLY RECOMMENDED to restart (power-off) the RTC now.\r\n\r\n"+
+                                                                           "Do you want to reboot the card now?",
+                                                                           "Flashing BIOS successful", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
+                                        if(rebootChoice == MessageBoxResult.Yes)
                                         {
                                             state_ = State.RebootCard;
                                             return;
@@ -1078,8 +1078,8 @@ namespace rtc6conf
                         }
                         else
                         {
-                            var result2 = MessageBox.Show(string.Format("Storing program settings successful. Reboot of RTC6eth necessary.\r\n\r\nReboot card now?"), "Storing program successful", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                            if (result2 == MessageBoxResult.Yes)
+                            var rebootChoice = MessageBox.Show(string.Format("Storing program settings successful. Reboot of RTC6eth necessary.\r\n\r\nReboot card now?"), "Storing program successful", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                            if (rebootChoice == MessageBoxResult.Yes)
                             {
                                 if(!RTC6ethCardInfo_.ForceDhcp_)
                                     ActiveCardIp_ = RTC6ethCardInfo_.StaticIp_;
