@@ -132,8 +132,8 @@ namespace rtc6conf
             // initalize RTC6e settings panel 
             RTC6eSettings_ = new RTC6eSettings();
             RTC6eSettingsPanel_ = new RTC6eSettingsPanel(panelGrid, RTC6eSettings_);
-            RTC6eSettingsPanel_.UpgradeOptionsRequested += RTC6ethSettingsPanel_UpgradeOptionsRequested;
-            RTC6eSettingsPanel_.FlashBIOSRequested += RTC6ethSettingsPanel_FlashBIOSRequested;
+            RTC6eSettingsPanel_.UpgradeOptionsRequested += SettingsPanel_UpgradeOptionsRequested;
+            RTC6eSettingsPanel_.FlashBIOSRequested += SettingsPanel_FlashBIOSRequested;
 
             // initalize network settings panel 
             NetworkSettingsPanel_ = new NetworkSettingsPanel(panelGrid, NetworkSettings_);
@@ -144,8 +144,8 @@ namespace rtc6conf
             // Initalize rtc6eth panel
             RTC6ethSettings_ = new RTC6ethSettings();
             RTC6ethSettingsPanel_ = new RTC6ethSettingsPanel(panelGrid, RTC6ethSettings_);
-            RTC6ethSettingsPanel_.UpgradeOptionsRequested += RTC6ethSettingsPanel_UpgradeOptionsRequested;
-            RTC6ethSettingsPanel_.FlashBIOSRequested += RTC6ethSettingsPanel_FlashBIOSRequested;
+            RTC6ethSettingsPanel_.UpgradeOptionsRequested += SettingsPanel_UpgradeOptionsRequested;
+            RTC6ethSettingsPanel_.FlashBIOSRequested += SettingsPanel_FlashBIOSRequested;
             RTC6ethSettingsPanel_.EraseProgramRequested += RTC6ethSettingsPanel_EraseProgramRequested;
             RTC6ethSettingsPanel_.ToggleRemoteInterfaceRequested += RTC6ethSettingsPanel_ToggleRemoteInterfaceRequested;
             RTC6ethSettingsPanel_.RebootCardRequested += RTC6ethSettingsPanel_RebootCardRequested;
@@ -197,12 +197,12 @@ namespace rtc6conf
             });
         }
 
-        private void RTC6ethSettingsPanel_UpgradeOptionsRequested(object sender, bool e)
+        private void SettingsPanel_UpgradeOptionsRequested(object sender, bool e)
         {
             RTC6Fsm_.UpgradeOptions();
         }
 
-        private void RTC6ethSettingsPanel_FlashBIOSRequested(object sender, bool e)
+        private void SettingsPanel_FlashBIOSRequested(object sender, bool e)
         {
             RTC6Fsm_.FlashBIOS();
         }
